@@ -1,0 +1,5 @@
+using System.Text.Json;
+
+namespace LanvoLix.Services;
+
+public sealed record DbResult(bool Ok, string ServerVersion, string ErrorKind, string Error);

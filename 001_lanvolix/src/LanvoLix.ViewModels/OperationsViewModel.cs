@@ -1,0 +1,3 @@
+namespace LanvoLix.ViewModels;
+
+public enum CheckLevel { Running, Ok, Info, Warn, Block }
