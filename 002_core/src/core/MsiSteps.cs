@@ -1,12 +1,5 @@
 namespace LanvoLix.Core;
 
-/// <summary>Kurulum ilerleme adımları.</summary>
-public enum InstallStep
-{
-    Waiting, StoppingAltelor, BackingUp, RemovingOld, RemovingFiles, CopyingFiles, Registering,
-    Configuring, Restoring, StartingService, Finishing, DeletingFolder
-}
-
 /// <summary>MSI eylem adlarını kurulum adımlarına eşler.</summary>
 public static class MsiSteps
 {

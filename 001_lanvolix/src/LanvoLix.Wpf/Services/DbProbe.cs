@@ -29,19 +29,29 @@ public static class DbProbe
             string? info = await cmd.ExecuteScalarAsync() == null ? null : "уже запускали";
 
             if (verifyPassword && await PasswordIsWrongAsync(c, user, password))
-                return new DbResult(false, "Пароль не подходит для этого пользователя", info);
+                return new DbResult(false, "", "auth", "Пароль не подходит для этого пользователя");
 
-            return new DbResult(true, null, info);
+            return new DbResult(true, c.ServerVersion, "", "");
         }
         catch (PostgresException ex) when (ex.SqlState == "42P01")
         {
-            return new DbResult(true, null, null);
+            return new DbResult(true, "", "", "");
         }
         catch (Exception ex)
         {
-            return new DbResult(false, ex.Message, null);   // includes TimeoutException
+            return new DbResult(false, "", ErrorKind(ex), ex.Message);   // includes TimeoutException
         }
     }
+
+    /// <summary>Вид ошибки для мастера: auth (неверный пароль), refused (никто не слушает), timeout; иначе пусто.</summary>
+    private static string ErrorKind(Exception ex) => ex switch
+    {
+        PostgresException { SqlState: "28P01" or "28000" } => "auth",
+        TimeoutException or { InnerException: TimeoutException } => "timeout",
+        { InnerException: System.Net.Sockets.SocketException { SocketErrorCode: System.Net.Sockets.SocketError.TimedOut } } => "timeout",
+        { InnerException: System.Net.Sockets.SocketException { SocketErrorCode: System.Net.Sockets.SocketError.ConnectionRefused } } => "refused",
+        _ => "",
+    };
 
     /// <summary>Сверить `rolpassword` текущего пользователя с паролем, см. <see cref="PgPasswordVerifier.Matches"/>.
     /// true — только если доказано, что пароль не совпадает; pg_authid недоступна → false.</summary>

@@ -135,7 +135,7 @@ public static class PurgeService
             var t = run.Target;
             if (!ProductLine.IsRemovableId(t.Id))
             { log("gecersiz kurulum kimligi: " + t.Id); return -1; }
-            var projArg = run.Scope != RemovalScope.Projects ? "" :
+            var projArg = run.Scope != RemovalScope.Backup ? "" :
                 run.Projects is null ? "*" : string.Join(",", run.Projects);
             sb.Append($"& {Sq(ps1)} -Root {Sq(t.Dir.TrimEnd('\\'))} -Line {Sq(t.Id)} -Mode Full " +
                       $"-Scope {Sq(RemovalModes.ScopeArg(run.Scope))} ")
@@ -144,7 +144,7 @@ public static class PurgeService
               .Append(resume ? " -Resume" : "").Append(resume && skipFailed ? " -SkipFailed" : "").Append('\n')
               .Append("if ($LASTEXITCODE -ne 0) { exit $LASTEXITCODE }\n");
             log($"kaldirma: {t.Id} ({t.Version ?? "?"}, {t.ProductCode}) {t.Dir} -> {run.Out}, kapsam {RemovalModes.ScopeArg(run.Scope)}" +
-                (run.Scope != RemovalScope.Projects ? "" : $", projeler {(projArg == "*" ? "tumu" : projArg)}") +
+                (run.Scope != RemovalScope.Backup ? "" : $", projeler {(projArg == "*" ? "tumu" : projArg)}") +
                 (resume ? (skipFailed ? ", surdurme (hatali oge atlanir)" : ", surdurme") : ""));
         }
         sb.Append("exit 0\n");

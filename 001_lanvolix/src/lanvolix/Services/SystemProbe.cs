@@ -74,7 +74,7 @@ public static class SystemProbe
     }
 
     /// <summary>Verilen yükseltme kodlu ürünün kurulu olup olmadığı, ürün kodu ve sürümü.</summary>
-    public static (string productCode, string? displayVersion)? InstalledProduct(string upgradeCode)
+    public static (string Code, string? Version)? InstalledProduct(string upgradeCode)
     {
         try
         {

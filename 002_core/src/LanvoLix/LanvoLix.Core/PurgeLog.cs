@@ -86,7 +86,7 @@ public static class PurgeLog
             else if (V("HATA:") is { } e)
             {
                 var err = PurgeError.Parse(e);   // structured; otherwise the raw message
-                if (err is not null) { errors.Add(err); error ??= err.Display(interactive: false); }
+                if (err is not null) { errors.Add(err); error ??= err.Display(); }
                 else error ??= e;
             }
             else if (V("DURDU:") is { } s) pending = PurgeError.Parse(s);

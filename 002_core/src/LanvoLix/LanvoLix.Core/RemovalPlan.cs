@@ -9,7 +9,7 @@ public static class RemovalPlan
     public static IReadOnlyList<RemovalTarget> Order(IEnumerable<RemovalTarget> targets) =>
         targets.OrderBy(t => t.Kind switch
         {
-            RemovalKind.ThisLine => 1,
+            RemovalKind.SameLine => 1,
             RemovalKind.OtherLine => 0,
             _ => 2
         }).ThenBy(t => t.Id, StringComparer.Ordinal).ToList();
