@@ -130,9 +130,9 @@ public sealed class AltelorBootstrapper : BootstrapperApplication, IInstallerHos
         var purgeDb = "";
         if (purge is not null && removal is not null && removal.IsPurge)
         {
-            if (removal.Scope == RemovalScope.Selected && !removal.DropDatabases)
+            if (removal.Scope == RemovalScope.Backup && !removal.DropDatabases)
                 purgeEarly = "1";
-            else { scope = removal.ScopeArg; projects = removal.Scope == RemovalScope.Selected ? removal.ProjectsArg : ""; }
+            else { scope = removal.ScopeArg; projects = removal.Scope == RemovalScope.Backup ? removal.ProjectsArg : ""; }
         }
         else if (purge is not null)
         {
@@ -275,7 +275,7 @@ public sealed class AltelorBootstrapper : BootstrapperApplication, IInstallerHos
     {
         base.OnApplyBegin(args);
         _packageLog = SafeVar("WixBundleLog_AltelorMsi");
-        Report(0, InstallStep.Validating);
+        Report(0, InstallStep.Preparing);
     }
 
     protected override void OnExecutePackageBegin(ExecutePackageBeginEventArgs args)
@@ -309,7 +309,7 @@ public sealed class AltelorBootstrapper : BootstrapperApplication, IInstallerHos
     {
         base.OnCacheBegin(args);
         _caching = true;
-        Report(_lastPercent, InstallStep.Validating);
+        Report(_lastPercent, InstallStep.Preparing);
         args.Cancel |= _cancel;
     }
 
@@ -336,8 +336,8 @@ public sealed class AltelorBootstrapper : BootstrapperApplication, IInstallerHos
     private void ReportCache(int overall, long progress, long total)
     {
         var detail = total > 0 ? $"{progress / (1024 * 1024)} / {total / (1024 * 1024)} MB" : null;
-        _lastStep ??= InstallStep.Validating;
-        ProgressChanged?.Invoke(new ProgressInfo(_lastPercent, InstallStep.Validating, detail, false,
+        _lastStep ??= InstallStep.Preparing;
+        ProgressChanged?.Invoke(new ProgressInfo(_lastPercent, InstallStep.Preparing, detail, false,
             total > 0 ? (double)progress / total : Math.Clamp(overall, 0, 100) / 100.0));
     }
 

@@ -80,29 +80,29 @@ public sealed class PreviewHost : IInstallerHost
         _ = Task.Run(async () =>
         {
             var steps = request.Action == SetupAction.Uninstall
-                ? new[] { InstallStep.Validating, InstallStep.StoppingServices, InstallStep.RemovingFiles, InstallStep.Finishing }
+                ? new[] { InstallStep.Preparing, InstallStep.StoppingAltelor, InstallStep.RemovingFiles, InstallStep.Finishing }
                 : new[]
                 {
-                    InstallStep.Validating, InstallStep.StoppingServices, InstallStep.CheckingPostgreSql, InstallStep.CreatingDatabases,
-                    InstallStep.ProvisioningUsers, InstallStep.RegisteringServices, InstallStep.SchemaAndMigrations, InstallStep.RestoringBackup,
+                    InstallStep.Preparing, InstallStep.StoppingAltelor, InstallStep.CopyingFiles, InstallStep.Registering,
+                    InstallStep.Configuring, InstallStep.Restoring, InstallStep.StartingService,
                     InstallStep.Finishing,
                 };
-            ProgressChanged?.Invoke(new ProgressInfo(0, InstallStep.Validating, null, true));
+            ProgressChanged?.Invoke(new ProgressInfo(0, InstallStep.Preparing, null, true));
             await Task.Delay(600);
             for (var i = 0; i < steps.Length; i++)
             {
                 if (ct.IsCancellationRequested) { ApplyCompleted?.Invoke(new ApplyOutcome(false, true, unchecked((int)0x80070642), null, null, false, false)); return; }
-                if (_fail && steps[i] == InstallStep.RestoringBackup)
+                if (_fail && steps[i] == InstallStep.Restoring)
                 {
                     ApplyCompleted?.Invoke(new ApplyOutcome(false, false, unchecked((int)0x80070643),
                         "Hata 1920. 'ALTELOR (YT Control Center)' (ALTELOR) servisi başlatılamadı. Sistem hizmetlerini başlatmak için yeterli ayrıcalığınız olduğunu doğrulayın.",
                         "AltelorMsi", false, false));
                     return;
                 }
-                ProgressChanged?.Invoke(new ProgressInfo(i * 100 / steps.Length, steps[i]));
+                ProgressChanged?.Invoke(new ProgressInfo(i * 100 / steps.Length, steps[i], null));
                 await Task.Delay(700);
             }
-            ProgressChanged?.Invoke(new ProgressInfo(100, InstallStep.Finishing));
+            ProgressChanged?.Invoke(new ProgressInfo(100, InstallStep.Finishing, null));
             ApplyCompleted?.Invoke(new ApplyOutcome(true, false, 0, null, null, false, false));
         });
     }

@@ -4,7 +4,6 @@ using System.Linq;
 using LanvoLix.Bootstrapper;
 using LanvoLix.Core;
 using LanvoLix.Services;
-using LanvoLix.Text;
 
 namespace LanvoLix.ViewModels;
 
@@ -77,7 +76,7 @@ public sealed partial class MainViewModel : Observable
             _maint = MaintenanceChoice.Modify;
             _purgeOlder = _welcomeRemove = false;
             _purge = null; _purgeResult = null; _outcome = null;
-            _purgeRuns.Clear(); _scope = RemovalScope.None; _purgeConfirm = "";
+            _purgeRuns.Clear(); _scope = RemovalScope.Program; _purgeConfirm = "";
             foreach (var d in Drivers) d.IsSelected = true;
             Typical = true;
             LoadPorts();
@@ -207,12 +206,12 @@ public sealed partial class MainViewModel : Observable
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         string script =
             "$ErrorActionPreference='SilentlyContinue';" +
-            string.Concat(svcs.Select(s => $"Stop-Service -Name {PsQuote(s)} -Force;")) +
+            string.Concat(svcs.Select(s => $"Stop-Service -Name {PurgeService.Sq(s)} -Force;")) +
             string.Concat(roots.Select(r =>
-                $"$m=Get-ChildItem -LiteralPath (Join-Path {PsQuote(r)} 'target\\release') -Filter '*-manager.exe' -File | Select-Object -First 1 -ExpandProperty FullName; " +
+                $"$m=Get-ChildItem -LiteralPath (Join-Path {PurgeService.Sq(r)} 'target\\release') -Filter '*-manager.exe' -File | Select-Object -First 1 -ExpandProperty FullName; " +
                 "if ($m) { $p=Start-Process $m -ArgumentList 'stop' -WindowStyle Hidden -PassThru; $p.WaitForExit(20000) | Out-Null };")) +
             string.Concat(roots.Select(r =>
-                $"Get-Process | Where-Object {{ $_.Path -and $_.Path.StartsWith({PsQuote(r + "\\")}, [StringComparison]::OrdinalIgnoreCase) }} | Stop-Process -Force;"));
+                $"Get-Process | Where-Object {{ $_.Path -and $_.Path.StartsWith({PurgeService.Sq(r + "\\")}, [StringComparison]::OrdinalIgnoreCase) }} | Stop-Process -Force;"));
         string encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script));
         _stoppingAltelor = true;
         StopAltelorStatus = L["ChkAltelorStopping"];
@@ -259,7 +258,6 @@ public sealed partial class MainViewModel : Observable
     public string UiUrl => $"http://localhost:{UiPort}/";
 
     // --------------------------------------------------------------- maintenance
-    public enum MaintenanceChoice { Modify, Repair, Remove }
     public MaintenanceChoice MaintChoice
     {
         get => _maint;
@@ -313,7 +311,7 @@ public sealed partial class MainViewModel : Observable
                 if (SystemProbe.InstalledProduct(ProductLine.UpgradeCodeFor(Line)) is { } c)
                 {
                     string bundle = _host.GetVariable("AltelorBundleUpgrade");
-                    Add(new RemovalTarget(RemovalKind.Line, Line,
+                    Add(new RemovalTarget(RemovalKind.SameLine, Line,
                         PrevDir ?? InstallFolder, c.Version ?? Version, c.Code,
                         string.IsNullOrWhiteSpace(bundle) ? ProductLine.BundleUpgradeCodeFor(Line) : bundle), true);
                 }
@@ -321,7 +319,7 @@ public sealed partial class MainViewModel : Observable
             if (IsUpgrade && PrevDir is not null && _detect.OlderProductCode is not null)
             {
                 string olderBundle = _host.GetVariable("AltelorBundleUpgrade");
-                Add(new RemovalTarget(RemovalKind.Line, Line, PrevDir, _detect.OlderVersion,
+                Add(new RemovalTarget(RemovalKind.SameLine, Line, PrevDir, _detect.OlderVersion,
                     _detect.OlderProductCode,
                     string.IsNullOrWhiteSpace(olderBundle) ? ProductLine.BundleUpgradeCodeFor(Line) : olderBundle), true);
             }
@@ -341,7 +339,7 @@ public sealed partial class MainViewModel : Observable
             if (RemovalItems.Count == 0 && _host.IsPreview && _host.ScreenshotDir is not null
                 && (IsUpgrade || _detect.SameVersionInstalled))
             {
-                Add(new RemovalTarget(RemovalKind.Line, Line, @"C:\altelor\" + Line,
+                Add(new RemovalTarget(RemovalKind.SameLine, Line, @"C:\altelor\" + Line,
                     _detect.OlderVersion ?? Version, "{8D2F4A60-0000-4000-8000-000000000001}", ""), true);
                 Add(new RemovalTarget(RemovalKind.OtherLine, "v14", @"C:\altelor\v14", "1.4.2100",
                     "{8D2F4A60-0000-4000-8000-000000000002}", ""), false);
@@ -363,6 +361,12 @@ public sealed partial class MainViewModel : Observable
         if (!IsSameVersion && RemovalItems.Any(i => i.Target.Kind == RemovalKind.Legacy && i.IsSelected)
             && !_welcomeRemove)
             SetWelcomeRemove(true);
+
+        void Add(RemovalTarget t, bool selected) => RemovalItems.Add(new RemovalItem
+        {
+            Target = t, IsSelected = selected,
+            Running = SystemProbe.Service(t.Service) == SvcState.Running, Changed = OnRemovalChanged,
+        });
     }
 
     // Localized title/detail for the removal items, rebuilt when the language changes — no registry probes.
@@ -373,8 +377,8 @@ public sealed partial class MainViewModel : Observable
             var t = it.Target;
             it.Title = t.Kind switch
             {
-                RemovalKind.Line when IsSameVersion => L.F("RmCurrent", t.Version ?? Version, t.Id),
-                RemovalKind.Line => L.F("RmSame", t.Version ?? "?", t.Id),
+                RemovalKind.SameLine when IsSameVersion => L.F("RmCurrent", t.Version ?? Version, t.Id),
+                RemovalKind.SameLine => L.F("RmSame", t.Version ?? "?", t.Id),
                 RemovalKind.Legacy => L.F("RmLegacy", t.Version ?? "?"),
                 _ => L.F("RmLine", ProductLine.DisplayVersion(t.Version) ?? t.Id, t.Id, t.Version ?? "?"),
             };
@@ -390,7 +394,7 @@ public sealed partial class MainViewModel : Observable
         {
             UninstallRunning = RemovalItems.Any(i => i.IsSelected && i.Running);
             Raise(nameof(UninstallRunning));
-            _ = PreviewPurgeAsync();
+            _ = LoadPurgePreviewAsync();
         }
         UpdateButtons();
     }
@@ -421,11 +425,11 @@ public sealed partial class MainViewModel : Observable
     public CheckLevel PurgeBackupLevel { get; private set; }
 
     // --------------------------------------------------------------- purge scope
-    public bool ScopeProgram { get => _scope == RemovalScope.None; set { if (value) SetScope(RemovalScope.None); } }
-    public bool ScopeFull { get => _scope == RemovalScope.Purge; set { if (value) SetScope(RemovalScope.Purge); } }
-    public bool ScopeBackup { get => _scope == RemovalScope.PurgeWithBackup; set { if (value) SetScope(RemovalScope.PurgeWithBackup); } }
-    public bool ScopeIsPurge => _scope != RemovalScope.None;
-    public bool ScopeIsBackup => _scope == RemovalScope.PurgeWithBackup;
+    public bool ScopeProgram { get => _scope == RemovalScope.Program; set { if (value) SetScope(RemovalScope.Program); } }
+    public bool ScopeFull { get => _scope == RemovalScope.Full; set { if (value) SetScope(RemovalScope.Full); } }
+    public bool ScopeBackup { get => _scope == RemovalScope.Backup; set { if (value) SetScope(RemovalScope.Backup); } }
+    public bool ScopeIsPurge => _scope != RemovalScope.Program;
+    public bool ScopeIsBackup => _scope == RemovalScope.Backup;
     private void SetScope(RemovalScope s)
     {
         if (_scope == s) return;
@@ -446,8 +450,8 @@ public sealed partial class MainViewModel : Observable
         (!_purgeOlder || RemovalItems.Any(i => i.IsSelected)) &&
         _scope switch
         {
-            RemovalScope.None => true,
-            RemovalScope.Purge => !_purgePreviewRunning && PurgeConfirmOk,
+            RemovalScope.Program => true,
+            RemovalScope.Full => !_purgePreviewRunning && PurgeConfirmOk,
             _ => !_purgePreviewRunning && PurgeConfirmOk && PurgeBackupLevel != CheckLevel.Block,
         };
 
@@ -459,7 +463,7 @@ public sealed partial class MainViewModel : Observable
         var primary = SystemProbe.InstalledProduct(ProductLine.UpgradeCodeFor(Line));
         if (primary is null && !_host.IsPreview) return [];
         string bundle = _host.GetVariable("AltelorBundleUpgrade");
-        return [new RemovalTarget(RemovalKind.Line, Line, PrevDir ?? InstallFolder,
+        return [new RemovalTarget(RemovalKind.SameLine, Line, PrevDir ?? InstallFolder,
             primary?.Version ?? Version, primary?.Code ?? "{8D2F4A60-0000-4000-8000-000000000001}",
             string.IsNullOrWhiteSpace(bundle) ? ProductLine.BundleUpgradeCodeFor(Line) : bundle)];
     }

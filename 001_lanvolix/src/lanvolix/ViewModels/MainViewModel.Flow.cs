@@ -80,7 +80,7 @@ public sealed partial class MainViewModel : Observable
         _purgeLinesSeen = progSnap is null ? 0
             : progSnap.Replace ("\r\n", "\n").Split ('\n', StringSplitOptions.RemoveEmptyEntries).Length;
         _progressTimer.Start();
-        RunScriptAsync (skipStopped: true);
+        RunScriptAsync (true);
     }
 
     /// <summary>Finishes at the point reached instead of retrying.</summary>
@@ -96,7 +96,8 @@ public sealed partial class MainViewModel : Observable
         Raise (nameof (PausedVisible));
         CommandManager.InvalidateRequerySuggested();
         FinishScript (new ApplyOutcome (Success: false, Cancelled: false,
-            Status: 1603 /* ERROR_INSTALL_FAILURE */, ErrorMessage: null, FailedPackage: null));
+            Status: 1603 /* ERROR_INSTALL_FAILURE */, ErrorMessage: null, FailedPackage: null,
+            FailedWhileCaching: false, RestartRequired: false));
     }
 
     private string StoppedSummary()
@@ -226,7 +227,7 @@ public sealed partial class MainViewModel : Observable
         if (p.MsiPercent is { } msi)
         {
             _msiNow = msi;
-            if (_step is InstallStep.Install or InstallStep.Repair or InstallStep.Maintenance)
+            if (_step is InstallStep.CopyingFiles or InstallStep.RemovingOld or InstallStep.RemovingFiles)
             {
                 _phaseFraction = Math.Max (_phaseFraction, PhaseProgress.MsiFraction (msi, _msiAtPhase));
             }
@@ -399,7 +400,7 @@ public sealed partial class MainViewModel : Observable
             Close();
             return;
         }
-        Page = o.Success ? Page.Success : Page.Error;
+        Page = o.Success ? Page.Finish : Page.Failed;
         UpdateSteps();
     }
 
@@ -411,6 +412,57 @@ public sealed partial class MainViewModel : Observable
 
     public bool CanOpenUi =>
         _action != SetupAction.Uninstall && (_outcome?.Success == true);
+
+    public StartingState StartState { get; private set; }
+
+    public string StartTimeoutText => L.F ("StartTimeoutBody", Path.Combine (PrevDir ?? InstallFolder, "logs"));
+
+    /// <summary>Starting page: waits up to 2 minutes for the user interface to answer, then opens it.</summary>
+    private async Task PollReadyAsync()
+    {
+        StartState = StartingState.Waiting;
+        Raise (nameof (StartState));
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds (3) };
+        while (clock.Elapsed < TimeSpan.FromMinutes (2))
+        {
+            StartElapsed = L.F ("StartElapsed", (int)clock.Elapsed.TotalSeconds);
+            Raise (nameof (StartElapsed));
+            try
+            {
+                using var answer = await http.GetAsync (UiUrl);
+                StartState = StartingState.Ready;
+                Raise (nameof (StartState));
+                OpenPath (UiUrl);
+                return;
+            }
+            catch
+            {
+                // not answering yet
+            }
+            await Task.Delay (1000);
+        }
+        StartState = StartingState.Timeout;
+        Raise (nameof (StartState));
+        Raise (nameof (StartTimeoutText));
+    }
+
+    /// <summary>Opens a file, folder or address with the shell; null does nothing.</summary>
+    private static void OpenPath (string? path)
+    {
+        if (string.IsNullOrEmpty (path))
+        {
+            return;
+        }
+        try
+        {
+            System.Diagnostics.Process.Start (new System.Diagnostics.ProcessStartInfo (path) { UseShellExecute = true });
+        }
+        catch
+        {
+            // no shell, or nothing to open it with
+        }
+    }
 
     public string LogPath => BestLog() ?? "";
 
@@ -443,7 +495,7 @@ public sealed partial class MainViewModel : Observable
             FinishBody = _action == SetupAction.Uninstall && _purge is not null
                 ? _removal?.Scope == RemovalScope.Program
                     ? L.F ("FinUninstallBody", folder)
-                    : _removal?.Scope == RemovalScope.Mysql ? L.F ("FinPurgeFullBody", folder) : L.F ("FinPurgeBody", folder)
+                    : _removal?.Scope == RemovalScope.Full ? L.F ("FinPurgeFullBody", folder) : L.F ("FinPurgeBody", folder)
                 : _action == SetupAction.Uninstall
                     ? L.F ("FinUninstallBody", InstallFolder)
                     : L.F ("FinBody", Version, UiPort, ServiceName);
@@ -527,6 +579,74 @@ public sealed partial class MainViewModel : Observable
         Raise (nameof (CanOpenUi));
     }
 
+    /// <summary>The removal report for the finish page, from the result file(s).</summary>
+    private IEnumerable<SummaryRow> PurgeResultRows()
+    {
+        var log = Path.Combine (_purge!.BackupDir, "kaldirma.log");
+        var r = _purgeResult;
+        if (r is null)
+        {
+            yield return new SummaryRow ("!", L.F ("FinPurgeUnknown", log), true);
+            yield break;
+        }
+        if (r.Projects.Count > 0)
+        {
+            yield return new SummaryRow ("›", L.F ("FinPurgeBackup", r.Projects.Count,
+                SizeFormat.Format (r.BackupBytes, L.Culture), r.BackupDir ?? _purge.BackupDir), false);
+        }
+        if (_removal?.DropDatabases != true)
+        {
+            yield return new SummaryRow ("›", L["FinPurgeDbKept"], false);
+        }
+        else if (r.DroppedDbs.Count > 0)
+        {
+            yield return new SummaryRow ("›", L.F ("FinPurgeDropped", r.DroppedDbs.Count, string.Join (", ", r.DroppedDbs)), false);
+        }
+        else
+        {
+            yield return new SummaryRow ("!", L["FinPurgeNoneDropped"], true);
+        }
+        if (r.KeptDbs.Count > 0)
+        {
+            yield return new SummaryRow ("!", L.F ("FinPurgeKept", string.Join (", ", r.KeptDbs)), true);
+        }
+        foreach (var e in r.Errors)
+        {
+            yield return new SummaryRow ("!", L.F ("FinPurgeSkipped", e.Display (L.Current == Loc.Lang.En)), true);
+        }
+        foreach (var w in r.Warnings)
+        {
+            yield return new SummaryRow ("!", w, true);
+        }
+        yield return new SummaryRow ("›", L.F ("FinPurgeLog", log), false);
+    }
+
+    /// <summary>The backup import's result, from the restore log's first line.</summary>
+    private SummaryRow RestoreResultRow()
+    {
+        var log = Path.Combine (InstallFolder, "logs", "kurulum-geri-yukleme.log");
+        string[]? lines;
+        try
+        {
+            lines = File.Exists (log) ? File.ReadAllLines (log) : null;
+        }
+        catch
+        {
+            lines = null;
+        }
+        if (lines is null || lines.Length == 0 || !lines[0].StartsWith ("SONUC:", StringComparison.Ordinal))
+        {
+            return new SummaryRow ("!", L.F ("FinRestoreUnknown", log), true);
+        }
+        if (lines[0].StartsWith ("SONUC: OK", StringComparison.Ordinal))
+        {
+            return new SummaryRow ("›", L.F ("FinRestoreOk", RestoreSummary!.ProjectName), false);
+        }
+        var why = lines.Skip (1).FirstOrDefault (l => l.StartsWith ("HATA: ", StringComparison.Ordinal)
+                                                    || l.StartsWith ("UYARI: ", StringComparison.Ordinal));
+        return new SummaryRow ("!", L.F ("FinRestoreFail", why is null ? lines[0]["SONUC:".Length..].Trim() : why[(why.IndexOf (':') + 1)..].Trim()), true);
+    }
+
     /// <summary>Warnings from the configuration log, when its first line reports them.</summary>
     private IEnumerable<SummaryRow> ConfigResultRows()
     {
@@ -596,6 +716,13 @@ public sealed partial class MainViewModel : Observable
 
     public bool HasPurgeBackup =>
         _purge is not null && Directory.Exists (_purgeResult?.BackupDir ?? _purge.BackupDir);
+
+    /// <summary>After a removal: detects again; <see cref="OnDetected"/> continues as a fresh install.</summary>
+    private void ContinueFreshInstall()
+    {
+        _freshPending = true;
+        _host.Detect (Hwnd);
+    }
 
     public bool CanFreshInstall =>
         (_purgeOlder

@@ -47,9 +47,9 @@ public sealed class ProjectPick : Observable
     // The folder's own name.
     public required string Slug { get; init; }
 
-    public required string Title { get; init; }
+    public string Title { get; set; } = "";
 
-    public long Bytes { get; init; }
+    public long Bytes { get; set; }
 
     public bool IsSelected
     {

@@ -59,7 +59,7 @@ public sealed partial class MainViewModel : Observable
     public string DbMessage { get; private set; } = "";
     public CheckLevel DbLevel { get; private set; } = CheckLevel.Info;
     private bool _showPassword;
-    private (string Db, string User)? _node;
+    private (string Path, string? Ver)? _node;
     private bool? _restoreExists;
     private bool _typical = true;
     public ObservableCollection<DriverItem> Drivers { get; } = new();
@@ -307,14 +307,14 @@ public sealed partial class MainViewModel : Observable
                     ? new List<Page> { Page.Database, Page.Ready, Page.Progress, Page.Finish }
                     : same
                         ? new List<Page> { Page.Database, Page.Drivers, Page.Checks, Page.Ready, Page.Progress, Page.Finish }
-                        : new List<Page> { Page.Location, Page.Database, Page.Drivers, Page.Checks, Page.Ready, Page.Progress, Page.Finish };
+                        : new List<Page> { Page.Location, Page.Restore, Page.Database, Page.Drivers, Page.Checks, Page.Ready, Page.Progress, Page.Finish };
             _flow = new List<Page> { Page.Welcome, Page.Maintenance }.Concat(rest).ToList();
         }
         else
         {
             _flow = new List<Page>
             {
-                Page.Welcome, Page.Location, Page.Database, Page.Drivers,
+                Page.Welcome, Page.Location, Page.Restore, Page.Database, Page.Drivers,
                 Page.Checks, Page.Ready, Page.Progress, Page.Finish,
             };
         }
@@ -335,7 +335,7 @@ public sealed partial class MainViewModel : Observable
                 : i == current
                     ? _page == Page.Failed ? StepState.Error
                       : (_page == Page.Finish || _page == Page.Starting) && (_outcome?.Success ?? false) ? StepState.Done
-                      : _page == Page.Progress && _applying ? StepState.Running
+                      : _page == Page.Progress && _applying ? StepState.Busy
                       : StepState.Current
                 : StepState.Future;
         }
@@ -402,7 +402,7 @@ public sealed partial class MainViewModel : Observable
                     : SystemProbe.Service(ServiceName) == SvcState.Running;
                 Raise(nameof(UninstallRunning));
                 Raise(nameof(UninstallBody));
-                PreviewPurgeAsync();
+                LoadPurgePreviewAsync();
                 break;
             case Page.Starting:
                 PollReadyAsync();

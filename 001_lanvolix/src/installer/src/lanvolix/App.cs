@@ -63,6 +63,7 @@ public static class App
 
         var vm = new MainViewModel(host, app.Dispatcher, manifest);
         vm.CloseRequested += code => { exit = code; app.Shutdown(code); };
+        if (host is PreviewHost { DemoBackup: { } backup }) vm.SetBackup(backup);
 
         if (host.Silent)
         {
@@ -123,21 +124,21 @@ public static class App
         {
             version = "1.5.2741",
             coreBytes = 347_609_463L,
-            totalBytes = 1_310_000_000L,
-            features = new[]
+            msiBytes = 1_310_000_000L,
+            drivers = new[]
             {
-                new { name = "DrvIec101", title = "IEC 60870-5-101", bytes = 9_800_000L },
-                new { name = "DrvIec104", title = "IEC 60870-5-104", bytes = 9_900_000L },
-                new { name = "DrvIec61850", title = "IEC 61850 (MMS)", bytes = 12_400_000L },
-                new { name = "DrvDnp3", title = "DNP3", bytes = 11_200_000L },
-                new { name = "DrvModbus", title = "Modbus TCP / RTU", bytes = 9_100_000L },
-                new { name = "DrvS7", title = "Siemens S7", bytes = 8_700_000L },
-                new { name = "DrvOpcUa", title = "OPC UA (istemci + sunucu)", bytes = 21_300_000L },
-                new { name = "DrvMqtt", title = "MQTT (istemci + aracı)", bytes = 13_600_000L },
-                new { name = "DrvSnmp", title = "SNMP (sorgu + trap)", bytes = 8_900_000L },
-                new { name = "DrvBacnet", title = "BACnet/IP", bytes = 8_800_000L },
-                new { name = "DrvEthernetIp", title = "EtherNet/IP (Logix)", bytes = 8_600_000L },
-                new { name = "DrvAds", title = "Beckhoff ADS", bytes = 8_500_000L },
+                new { id = "DrvIec101", title = "IEC 60870-5-101", bytes = 9_800_000L },
+                new { id = "DrvIec104", title = "IEC 60870-5-104", bytes = 9_900_000L },
+                new { id = "DrvIec61850", title = "IEC 61850 (MMS)", bytes = 12_400_000L },
+                new { id = "DrvDnp3", title = "DNP3", bytes = 11_200_000L },
+                new { id = "DrvModbus", title = "Modbus TCP / RTU", bytes = 9_100_000L },
+                new { id = "DrvS7", title = "Siemens S7", bytes = 8_700_000L },
+                new { id = "DrvOpcUa", title = "OPC UA (istemci + sunucu)", bytes = 21_300_000L },
+                new { id = "DrvMqtt", title = "MQTT (istemci + aracı)", bytes = 13_600_000L },
+                new { id = "DrvSnmp", title = "SNMP (sorgu + trap)", bytes = 8_900_000L },
+                new { id = "DrvBacnet", title = "BACnet/IP", bytes = 8_800_000L },
+                new { id = "DrvEthernetIp", title = "EtherNet/IP (Logix)", bytes = 8_600_000L },
+                new { id = "DrvAds", title = "Beckhoff ADS", bytes = 8_500_000L },
             },
         });
         return FeatureManifest.Parse(json);

@@ -30,7 +30,7 @@ public sealed partial class MainViewModel : Observable
             var (legacy, legacyVer) = SystemProbe.LegacyProduct();
             if (legacy)
                 NewCheck().Update(CheckLevel.Block, l =>
-                    (l.F("ChkLineClash", legacyVer), l.F("ChkLineClashWhy", legacyVer, LegacyDir)), L);
+                    (l.F("ChkLegacy", legacyVer), l.F("ChkLegacyClash", legacyVer, LegacyDir)), L);
         }
 
         var disk = NewCheck();
@@ -47,8 +47,8 @@ public sealed partial class MainViewModel : Observable
 
         var drive = TargetDrive;
         string sysDrive = (Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\").TrimEnd('\\');
-        Pending(disk, l => l["ChkDisk"]);
-        Pending(cache, l => l["ChkCache"]);
+        Pending(disk, l => l.F("ChkDisk", drive));
+        Pending(cache, l => l.F("ChkCache", sysDrive));
         Pending(pg, l => l["ChkPgService"]);
         Pending(db, l => l["ChkDb"]);
         Pending(node, l => l["ChkNode"]);
@@ -66,10 +66,10 @@ public sealed partial class MainViewModel : Observable
         long? free = SystemProbe.FreeBytes(InstallFolder);
         disk.Update(free is null ? CheckLevel.Warn : need > free ? CheckLevel.Block : CheckLevel.Ok, l =>
         {
-            if (free is null) return (l["ChkDisk"], l["ChkDiskNoFs"]);
-            if (need > free) return (l["ChkDisk"],
-                l.F("ChkDiskNo", Sz(need, l), Sz(free.Value, l), drive));
-            return (l["ChkDisk"], l.F("ChkDiskOk", Sz(free.Value, l), drive));
+            if (free is null) return (l.F("ChkDisk", drive), l["ChkDiskNoFs"]);
+            if (need > free) return (l.F("ChkDisk", drive),
+                l.F("ChkDiskFail", Sz(need, l), Sz(free.Value, l), drive));
+            return (l.F("ChkDisk", drive), l.F("ChkDiskOk", Sz(free.Value, l), drive));
         }, L);
 
         // 2. Sistem diski.
@@ -78,7 +78,7 @@ public sealed partial class MainViewModel : Observable
         long fastNeed = reserve + dataCopy;
         long? sysFree = SystemProbe.FreeBytes(sysDrive + "\\");
         var sev = sysFree is null ? CheckLevel.Warn : fastNeed > sysFree ? CheckLevel.Block : CheckLevel.Ok;
-        cache.Update(sev, l => (l["ChkCache"],
+        cache.Update(sev, l => (l.F("ChkCache", sysDrive),
             sysFree is null ? l.F("ChkCacheUnclear", Sz(fastNeed, l), sysDrive)
             : fastNeed > sysFree ? l.F("ChkCacheNo", Sz(reserve, l), Sz(dataCopy, l),
                                        Sz(sysFree.Value, l), sysDrive)
@@ -102,12 +102,12 @@ public sealed partial class MainViewModel : Observable
         }
 
         // 4. Veritabanı.
-        if (_dbState == DbState.NotTested && (Password?.Length > 0 || CanTestExisting) && svc == SvcState.Running)
+        if (_dbState == DbState.None && (Password?.Length > 0 || CanTestExisting) && svc == SvcState.Running)
             await TestDbAsync();
         db.Update(
             _dbState == DbState.Ok ? CheckLevel.Ok : _dbState == DbState.Fail ? CheckLevel.Block : CheckLevel.Warn,
             _dbState == DbState.Ok ? l => (l["ChkDb"], l.F("ChkDbOk", Version, ServiceName)) :
-            _dbState == DbState.Fail ? l => (l["ChkDb"], l["ChkDbFail"]) :
+            _dbState == DbState.Fail ? l => (l["ChkDb"], l.F("ChkDbFail", DbErrorText(_dbResult))) :
             l => (l["ChkDb"], l["ChkDbUntested"]),
             L);
 
@@ -130,7 +130,7 @@ public sealed partial class MainViewModel : Observable
 
         // 6. ALTELOR.
         var altelorSvc = SystemProbe.Service(ServiceName);
-        List<string> procs = await Task.Run(() => SystemProbe.AltelorProcesses(InstallFolder));
+        List<string> procs = await Task.Run(() => SystemProbe.RunningAltelorProcesses(InstallFolder, false));
         AltelorRunning = altelorSvc is SvcState.Running || procs.Count > 0;
         StopMinutes = 5;
         string how = altelorSvc == SvcState.Running ? "ChkAltelorService" : "ChkAltelorProcess";
@@ -152,22 +152,22 @@ public sealed partial class MainViewModel : Observable
             ? PortBlock.Suggest(others, taken) : null;
         ports.Update(lineClash.Count > 0 ? CheckLevel.Block : foreign.Count > 0 ? CheckLevel.Warn : CheckLevel.Ok,
             l => (l["ChkPorts"],
-                foreign.Count > 0 ? l.F("ChkPortsBusyOther", string.Join("; ", foreign.Select(f => $"{f.Port}→{f.Owner}")))
-                : ours.Count > 0 ? l.F("ChkPortsBusyOurs", string.Join("; ", ours.Select(f => $"{f.Port}→{f.Owner}")))
-                : l.F("ChkPortsFree", string.Join(", ", wanted.Select(p => p.Port)))),
+                foreign.Count > 0 ? l.F("ChkPortsBusy", string.Join(", ", foreign.Select(f => f.Spec.Port)), string.Join(", ", foreign.Select(f => f.Owner).Distinct()))
+                : ours.Count > 0 ? l.F("ChkPortsAltelor", string.Join("; ", ours.Select(f => $"{f.Spec.Port}→{f.Owner}")))
+                : l.F("ChkPortsOk", string.Join(", ", wanted.Select(p => p.Port)))),
             L);
         Raise(nameof(HasPortSuggestion)); Raise(nameof(PortSuggestionText));
 
         // 8. Antivirüs / kapsam dışı bırakma.
         var avs = await Task.Run(SystemProbe.Antivirus);
         string exclude = Path.Combine(InstallFolder, "target", "release");
-        av.Update(CheckLevel.Info, l => (l["ChkAv"], avs.Count > 0
-            ? l.F("ChkAvOk", string.Join(", ", avs), exclude) : l.F("ChkAvNone", exclude)), L);
+        av.Update(CheckLevel.Info, l => (l["ChkAv"], avs is { Count: > 0 }
+            ? l.F("ChkAvFound", string.Join(", ", avs), exclude) : l.F("ChkAvUnknown", exclude)), L);
 
         // 9. Yeniden başlatma.
         bool rb = SystemProbe.RebootPending();
         reboot.Update(rb ? CheckLevel.Warn : CheckLevel.Ok,
-            l => (l["ChkReboot"], rb ? l["ChkRebootYes"] : l["ChkRebootNo"]), L);
+            l => (l["ChkReboot"], rb ? l["ChkRebootPending"] : l["ChkRebootNone"]), L);
 
         // 10. Geri yükleme projesi çakışması.
         if (restore is not null)
@@ -312,10 +312,10 @@ public sealed partial class MainViewModel : Observable
         {
             if (PurgeDir.Length == 0)
                 PurgeDir = PurgeRules.BackupDir((Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\").Substring(0, 2), DateTime.Now);
-            _removal = new RemovalOptions(_scope, null, _scope != RemovalScope.None, false);
+            _removal = new RemovalOptions(_scope, null, _scope != RemovalScope.Program, false);
             targetsToRun = SelectedTargets();
-            _scriptPath = (_purgeOlder || _scope != RemovalScope.None) && targetsToRun.Count > 0;
-            _purge = _scriptPath || _scope != RemovalScope.None ? new PurgeRequest(PurgeDir!, _scope != RemovalScope.None) : null;
+            _scriptPath = (_purgeOlder || _scope != RemovalScope.Program) && targetsToRun.Count > 0;
+            _purge = _scriptPath || _scope != RemovalScope.Program ? new PurgeRequest(PurgeDir!, _scope != RemovalScope.Program) : null;
             if (_scriptPath) _purgeRuns = BuildRuns(targetsToRun);
         }
         _scenario = PhaseProgress.ScenarioFor(
@@ -341,13 +341,13 @@ public sealed partial class MainViewModel : Observable
         {
             var scope = _scope;
             IReadOnlyList<string>? protect = null;
-            if (scope == RemovalScope.Reinstall)
+            if (scope == RemovalScope.Backup)
             {
                 var tried = _previewFailedIds.Contains(t.Id);
                 if (!tried || !PurgeProjects.All(p => p.TargetId != t.Id))
                 {
                     protect = [.. PurgeProjects.Where(p => p.TargetId == t.Id && p.IsSelected).Select(p => p.Slug)];
-                    if (protect.Count == 0) scope = RemovalScope.Backup;
+                    if (protect.Count == 0) scope = RemovalScope.Full;
                 }
             }
             return new RemovalRun(t, PurgeRules.RunDir(PurgeDir!, t.Id), scope, protect);

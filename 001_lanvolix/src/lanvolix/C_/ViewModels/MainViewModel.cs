@@ -89,20 +89,20 @@ public sealed partial class MainViewModel : Observable
     {
         var issue = InstallPath.Validate(InstallFolder, _programFiles,
             Environment.GetFolderPath(Environment.SpecialFolder.Windows), SystemProbe.DriveExists);
-        if (issue == PathIssue.OK && SystemProbe.IsNetworkPath(InstallFolder)) issue = PathIssue.Network;
+        if (issue == PathIssue.None && SystemProbe.IsNetworkPath(InstallFolder)) issue = PathIssue.Network;
         (LocationLevel, LocationMessage) = issue switch
         {
-            PathIssue.OK => NonEmptyNote(),
+            PathIssue.None => NonEmptyNote(),
             PathIssue.Empty => (CheckLevel.Block, L["PathEmpty"]),
-            PathIssue.Relative => (CheckLevel.Block, L["PathNotAbsolute"]),
+            PathIssue.NotAbsolute => (CheckLevel.Block, L["PathNotAbsolute"]),
             PathIssue.Network => (CheckLevel.Block, L["PathNetwork"]),
-            PathIssue.BadChars => (CheckLevel.Block, L["PathInvalidChars"]),
+            PathIssue.InvalidChars => (CheckLevel.Block, L["PathInvalidChars"]),
             PathIssue.DriveRoot => (CheckLevel.Block, L.F("PathDriveRoot", InstallFolder.Trim()[..Math.Min(3, InstallFolder.Trim().Length)])),
             PathIssue.ProgramFiles => (CheckLevel.Block, L["PathProgramFiles"]),
-            PathIssue.WindowsDir => (CheckLevel.Block, L["PathWindows"]),
+            PathIssue.Windows => (CheckLevel.Block, L["PathWindows"]),
             _ => (CheckLevel.Block, L["PathNoDrive"]),
         };
-        if (issue is PathIssue.OK or PathIssue.ProgramFiles)
+        if (issue is PathIssue.None or PathIssue.ProgramFiles)
         {
             var f = SystemProbe.FreeBytes(InstallFolder);
             LocationFree = f == null ? "" : L.F("LocationFree", TargetDrive, SizeFormat.Format(f.Value, L.Culture));
@@ -185,6 +185,7 @@ public sealed partial class MainViewModel : Observable
     }
     private string FormatTime(string rfc3339) => DateTimeOffset.TryParse(rfc3339, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? d.ToLocalTime().ToString("g", L.Culture) : rfc3339;
     private static int CompareVersions(string a, string b) { var va = ParseVersion(a); var vb = ParseVersion(b); return va is not null && vb is not null ? va.CompareTo(vb) : 0; }
+    private static Version? ParseVersion(string s) { var m = System.Text.RegularExpressions.Regex.Match(s ?? "", @"\d+(\.\d+){1,3}"); return m.Success && System.Version.TryParse(m.Value, out var v) ? v : null; }
 
     // ---------------------------------------------------------------- database
 
@@ -212,6 +213,7 @@ public sealed partial class MainViewModel : Observable
 
     public string NodeText => _node is { } n ? NodeReady ? L.F("DbNodeFound", n.Ver ?? n.Path) : L.F("DbNodeOld", n.Ver) : L["DbNodeMissing"];
     public CheckLevel NodeLevel => NodeReady ? CheckLevel.Ok : CheckLevel.Block;
+    public bool NodeReady => DbGate.NodeReady(_node is not null, _node?.Ver ?? "");
 
     private void ProbeNode() { _node = SystemProbe.Node(); Raise(nameof(NodeReady)); Raise(nameof(NodeText)); Raise(nameof(NodeLevel)); UpdateButtons(); }
 
@@ -255,7 +257,7 @@ public sealed partial class MainViewModel : Observable
         var tested = Password;
         var r = useExisting
             ? await DbProbe.TestAsync(ExistingDb!.Host, ExistingDb.Port, ExistingDb.User, ExistingDb.Password, "postgres")
-            : await DbProbe.TestAsync("localhost", 5432, "postgres", tested, "postgres", forLocalTrust: true);
+            : await DbProbe.TestAsync("localhost", 5432, "postgres", tested, "postgres", verifyPassword: true);
         _dbResult = r; _dbResultFromExisting = useExisting; _dbTestedPassword = tested; _dbState = r.Ok ? DbState.Ok : DbState.Fail;
         UpdateDbTexts();
     }
