@@ -214,6 +214,8 @@ public sealed partial class MainViewModel : Observable
     public string NodeText => _node is { } n ? NodeReady ? L.F("DbNodeFound", n.Ver ?? n.Path) : L.F("DbNodeOld", n.Ver) : L["DbNodeMissing"];
     public CheckLevel NodeLevel => NodeReady ? CheckLevel.Ok : CheckLevel.Block;
     public bool NodeReady => DbGate.NodeReady(_node is not null, _node?.Ver ?? "");
+    public string PgDownloadUrl => Prereq.Pg(_features).Url;
+    public string NodeDownloadUrl => Prereq.Node(_features).Url;
 
     private void ProbeNode() { _node = SystemProbe.Node(); Raise(nameof(NodeReady)); Raise(nameof(NodeText)); Raise(nameof(NodeLevel)); UpdateButtons(); }
 
