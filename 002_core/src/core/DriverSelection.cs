@@ -37,6 +37,7 @@ public static class DriverSelection
         var x = id.Trim().ToLowerInvariant();
         if (x.StartsWith("driver-")) x = x[7..];
         else if (x.StartsWith("drv")) x = x[3..];
+        if (x.EndsWith(".exe")) x = x[..^4];
         return x.Replace("-", "").Replace("_", "");
     }
 
