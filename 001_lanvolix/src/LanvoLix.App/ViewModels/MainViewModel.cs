@@ -142,6 +142,7 @@ public sealed partial class MainViewModel : Observable
             WelcomeStatus = L.F("WelcomeUpgrade", _detect.OlderVersion, Version);
             WelcomeLevel = CheckLevel.Info;
         }
+        else if (IsSameVersion) { WelcomeStatus = MaintTitle; WelcomeLevel = CheckLevel.Info; }
         else if (OtherLines.Count > 0)
         {
             WelcomeStatus = L.F("WelcomeSideBySide",

@@ -69,7 +69,7 @@ public sealed partial class MainViewModel : Observable
             if (free is null) return (l.F("ChkDisk", drive), l["ChkDiskNoFs"]);
             if (need > free) return (l.F("ChkDisk", drive),
                 l.F("ChkDiskFail", Sz(need, l), Sz(free.Value, l), drive));
-            return (l.F("ChkDisk", drive), l.F("ChkDiskOk", Sz(free.Value, l), drive));
+            return (l.F("ChkDisk", drive), l.F("ChkDiskOk", Sz(need, l), Sz(free.Value, l)));
         }, L);
 
         // 2. Sistem diski.
@@ -136,7 +136,9 @@ public sealed partial class MainViewModel : Observable
         string how = altelorSvc == SvcState.Running ? "ChkAltelorService" : "ChkAltelorProcess";
         string procList = string.Join(", ", procs);
         altelor.Update(AltelorRunning ? CheckLevel.Warn : CheckLevel.Ok,
-            l => (l[how], l.F("ChkAltelorRunning", procList)), L);
+            l => (l["ChkAltelor"], AltelorRunning
+                ? l.F("ChkAltelorRunning", procs.Count > 0 ? procList : l[how], StopMinutes)
+                : l["ChkAltelorNone"]), L);
 
         // 7. İstenen adresler.
         var busy = await Task.Run(SystemProbe.ListeningPorts);
