@@ -625,16 +625,8 @@ public sealed partial class MainViewModel : Observable
     private SummaryRow RestoreResultRow()
     {
         var log = Path.Combine (InstallFolder, "logs", "kurulum-geri-yukleme.log");
-        string[]? lines;
-        try
-        {
-            lines = File.Exists (log) ? File.ReadAllLines (log) : null;
-        }
-        catch
-        {
-            lines = null;
-        }
-        if (lines is null || lines.Length == 0 || !lines[0].StartsWith ("SONUC:", StringComparison.Ordinal))
+        var lines = ReadLogLines (log);
+        if (lines.Length == 0 || !lines[0].StartsWith ("SONUC:", StringComparison.Ordinal))
         {
             return new SummaryRow ("!", L.F ("FinRestoreUnknown", log), true);
         }
@@ -651,16 +643,8 @@ public sealed partial class MainViewModel : Observable
     private IEnumerable<SummaryRow> ConfigResultRows()
     {
         var log = Path.Combine (InstallFolder, "logs", "kurulum-yapilandirma.log");
-        string[]? lines;
-        try
-        {
-            lines = File.Exists (log) ? File.ReadAllLines (log) : [];
-        }
-        catch
-        {
-            lines = null;
-        }
-        if (lines is null || lines.Length == 0)
+        var lines = ReadLogLines (log);
+        if (lines.Length == 0)
         {
             yield break;
         }
@@ -673,6 +657,19 @@ public sealed partial class MainViewModel : Observable
             yield return new SummaryRow ("!", L.F ("FinConfigWarn", line["UYARI: ".Length..].Trim()), true);
         }
         yield return new SummaryRow ("›", L.F ("FinConfigLog", log), false);
+    }
+
+    /// <summary>A log's lines; none when it is missing or unreadable.</summary>
+    private static string[] ReadLogLines (string log)
+    {
+        try
+        {
+            return File.Exists (log) ? File.ReadAllLines (log) : [];
+        }
+        catch
+        {
+            return [];
+        }
     }
 
     private static PurgeResult? ParseResultFile (string dir)
