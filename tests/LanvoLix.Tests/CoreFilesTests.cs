@@ -51,6 +51,11 @@ public sealed class CoreFilesTests : IDisposable
         Assert.Equal(reason, Assert.Throws<InvalidDataException>(() => BackupManifest.Read(path)).Message);
     }
 
+    // Doc: an unreadable manifest throws InvalidDataException, broken JSON included.
+    [Fact]
+    public void Broken_manifest_json_is_invalid_data()
+        => Assert.Throws<InvalidDataException>(() => BackupManifest.Read(Zip("""{"format":""")));
+
     [Fact]
     public void Progress_shows_the_last_clean_lines_of_a_utf16_msi_log()
     {

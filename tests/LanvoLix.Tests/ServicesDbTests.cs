@@ -73,6 +73,15 @@ public sealed class ServicesDbRegistryTests : IDisposable
         Assert.False(await Exists("saha1"));
     }
 
+    // TestAsync: a server where the registry database exists has been set up before.
+    [Fact]
+    public async Task ConnectionTest_SaysWhenTheRegistryExists()
+    {
+        Assert.Null((await DbProbe.TestAsync(Host, Port, User, Password)).Info);
+        CreateDb(Registry);
+        Assert.Equal("уже запускали", (await DbProbe.TestAsync(Host, Port, User, Password)).Info);
+    }
+
     // No registry to read: false when the server says so, null when the server can't be asked.
     [Theory]
     [InlineData("no registry database", false)]

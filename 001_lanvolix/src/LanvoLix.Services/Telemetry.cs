@@ -2,4 +2,4 @@ using System.Text.Json;
 
 namespace LanvoLix.Services;
 
-public sealed record DbResult(bool Ok, string ServerVersion, string ErrorKind, string Error);
+public sealed record DbResult(bool Ok, string ServerVersion, string ErrorKind, string Error, string? Info = null);

@@ -29,8 +29,10 @@ public static class BackupManifest
                         ?? throw new InvalidDataException("no-manifest");
             if (entry.Length > 64L * 1024 * 1024) throw new InvalidDataException("manifest-too-big");
             using var s = entry.Open();
-            using var doc = JsonDocument.Parse(s);
-            return FromJson(doc.RootElement, fi.Length);
+            JsonDocument doc;
+            try { doc = JsonDocument.Parse(s); }
+            catch (JsonException e) { throw new InvalidDataException(e.Message, e); }
+            using (doc) return FromJson(doc.RootElement, fi.Length);
         }
     }
 

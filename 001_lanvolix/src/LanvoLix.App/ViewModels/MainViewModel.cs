@@ -224,7 +224,8 @@ public sealed partial class MainViewModel : Observable
                 "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + encoded)
             { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
             using var p = Process.Start(psi);
-            if (p is not null) await p.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(150)).Token);
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(150));
+            if (p is not null) await p.WaitForExitAsync(timeout.Token);
             StopAltelorStatus = "";
         }
         catch (Exception e) { StopAltelorStatus = L.F("ChkAltelorStopFailed", e.Message); }

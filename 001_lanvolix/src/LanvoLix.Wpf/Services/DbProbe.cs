@@ -29,9 +29,9 @@ public static class DbProbe
             string? info = await cmd.ExecuteScalarAsync() == null ? null : "уже запускали";
 
             if (verifyPassword && await PasswordIsWrongAsync(c, user, password))
-                return new DbResult(false, "", "auth", "Пароль не подходит для этого пользователя");
+                return new DbResult(false, "", "auth", "Пароль не подходит для этого пользователя", info);
 
-            return new DbResult(true, c.ServerVersion, "", "");
+            return new DbResult(true, c.ServerVersion, "", "", info);
         }
         catch (PostgresException ex) when (ex.SqlState == "42P01")
         {

@@ -154,7 +154,8 @@ public sealed partial class MainViewModel : Observable
             ? PortBlock.Suggest(others, taken) : null;
         ports.Update(lineClash.Count > 0 ? CheckLevel.Block : foreign.Count > 0 ? CheckLevel.Warn : CheckLevel.Ok,
             l => (l["ChkPorts"],
-                foreign.Count > 0 ? l.F("ChkPortsBusy", string.Join(", ", foreign.Select(f => f.Spec.Port)), string.Join(", ", foreign.Select(f => f.Owner).Distinct()))
+                lineClash.Count > 0 ? l.F("ChkPortsLine", string.Join(", ", lineClash.Select(c => c.Mine.Port)), string.Join(", ", lineClash.Select(c => c.Holder).Distinct()))
+                : foreign.Count > 0 ? l.F("ChkPortsBusy", string.Join(", ", foreign.Select(f => f.Spec.Port)), string.Join(", ", foreign.Select(f => f.Owner).Distinct()))
                 : ours.Count > 0 ? l.F("ChkPortsAltelor", string.Join("; ", ours.Select(f => $"{f.Spec.Port}→{f.Owner}")))
                 : l.F("ChkPortsOk", string.Join(", ", wanted.Select(p => p.Port)))),
             L);
