@@ -49,7 +49,7 @@ public static class SystemProbe
     {
         try
         {
-            using var k = Hklm64.OpenSubKey($@"{ProductLine.RegistryRoot}");
+            using var k = Hklm64.OpenSubKey(ProductLine.RegistryRoot);
             var d = (k?.GetValue("InstallDir") as string)?.Trim();
             return string.IsNullOrEmpty(d) ? null : d.TrimEnd('\\');
         }
@@ -62,7 +62,7 @@ public static class SystemProbe
         try
         {
             using var uc = Hklm64.OpenSubKey($@"SOFTWARE\Classes\Installer\UpgradeCodes\{
-                               ProductLine.PackedGuid("CCDC4410-C52D-4EBA-9AEB-B6D9F58793DF")}");
+                               ProductLine.PackedGuid(ProductLine.LegacyUpgradeCode)}");
             var code = uc?.GetValueNames().FirstOrDefault(n => n.Length == 32);
             if (code is null) return (false, null);
             using var p = Hklm64.OpenSubKey(

@@ -32,7 +32,7 @@ public static class PurgeRules
     {
         if (!ProductLine.IsRemovableId(line)) throw new ArgumentException("gecersiz cizgi: " + line, nameof(line));
 
-        return line == "legacy" ? "scada_" : "scada_" + line + "_";
+        return line == ProductLine.LegacyId ? "scada_" : "scada_" + line + "_";
     }
 
     // Cizgi calisma dizini: <baseDir>-<kimlik>.

@@ -96,7 +96,7 @@ public sealed class PreviewHost : IInstallerHost
                 {
                     ApplyCompleted?.Invoke(new ApplyOutcome(false, false, unchecked((int)0x80070643),
                         "Hata 1920. 'ALTELOR (YT Control Center)' (ALTELOR) servisi başlatılamadı. Sistem hizmetlerini başlatmak için yeterli ayrıcalığınız olduğunu doğrulayın.",
-                        "AltelorMsi", false, false));
+                        AltelorBootstrapper.MsiPackageId, false, false));
                     return;
                 }
                 ProgressChanged?.Invoke(new ProgressInfo(i * 100 / steps.Length, steps[i], null));

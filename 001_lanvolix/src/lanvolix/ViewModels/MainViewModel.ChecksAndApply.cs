@@ -87,12 +87,12 @@ public sealed partial class MainViewModel : Observable
         await Dispatcher.Yield(DispatcherPriority.Background);
 
         // 3. PostgreSQL hizmeti.
-        var svc = SystemProbe.Service("postgresql-x64-18");
+        var svc = SystemProbe.Service(SystemProbe.PgService);
         pg.Update(svc == SvcState.Running ? CheckLevel.Ok : CheckLevel.Block, l => (l["ChkPgService"], svc switch
         {
-            SvcState.Running => l.F("ChkPgRunning", "postgresql-x64-18"),
+            SvcState.Running => l.F("ChkPgRunning", SystemProbe.PgService),
             SvcState.Stopped => l["ChkPgStopped"],
-            _ => l.F("ChkPgMissing", "postgresql-x64-18"),
+            _ => l.F("ChkPgMissing", SystemProbe.PgService),
         }), L);
         if (svc is not (SvcState.Running or SvcState.Stopped))
         {
@@ -373,7 +373,7 @@ public sealed partial class MainViewModel : Observable
         int code = await PurgeService.RunTargetsElevatedAsync(_purgeRuns, resume, resume,
             _host.GetVariable("WixBundleProviderKey"), _host.Log);
         _resuming = _elevating = false; OnProgressTick();
-        if (code == 10) { EnterPaused(); return; }
+        if (code == PurgeState.PausedExitCode) { EnterPaused(); return; }
         if (code == 1223 && resume)                       // Devam'da vazgeçtiyse
         {
             PausedNote = L["UnPauseUac"];
@@ -406,7 +406,7 @@ public sealed partial class MainViewModel : Observable
     {
         try
         {
-            string? tail = LogTail.ReadTail(Path.Combine(run.Out, "kaldirma-durum.txt"));
+            string? tail = LogTail.ReadTail(Path.Combine(run.Out, PurgeState.FileName));
             return tail is null ? null! : PurgeState.Parse(tail.Replace("\r\n", "\n").Split('\n'));
         }
         catch { return null!; }

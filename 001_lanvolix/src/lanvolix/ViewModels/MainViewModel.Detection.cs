@@ -202,7 +202,7 @@ public sealed partial class MainViewModel : Observable
             .Where(r => !string.IsNullOrWhiteSpace(r)).Select(r => r!.Trim().TrimEnd('\\'))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var svcs = new[] { ServiceName }
-            .Concat(LegacyDir is null ? Array.Empty<string>() : ["ALTELOR"])
+            .Concat(LegacyDir is null ? Array.Empty<string>() : [SystemProbe.LegacyService])
             .Concat(RemovalItems.Select(i => i.Target.Service))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         string script =
@@ -333,9 +333,9 @@ public sealed partial class MainViewModel : Observable
 
             // Legacy install: preselected only when it clashes with the target folder.
             if (LegacyDir is not null)
-                if (SystemProbe.InstalledProduct("CCDC4410-C52D-4EBA-9AEB-B6D9F58793DF") is { } c)
-                    Add(new RemovalTarget(RemovalKind.Legacy, "legacy", LegacyDir, c.Version,
-                        c.Code, "5B0D6E1A-7C3F-4E8B-9A21-3D6F0C4B8E57"), ProductLine.LegacyClash(InstallFolder, LegacyDir));
+                if (SystemProbe.InstalledProduct(ProductLine.LegacyUpgradeCode) is { } c)
+                    Add(new RemovalTarget(RemovalKind.Legacy, ProductLine.LegacyId, LegacyDir, c.Version,
+                        c.Code, ProductLine.LegacyBundleUpgradeCode), ProductLine.LegacyClash(InstallFolder, LegacyDir));
 
             // Screenshot-only preview fallback: surface a sample removal list so listed states need no VM.
             if (RemovalItems.Count == 0 && _host.IsPreview && _host.ScreenshotDir is not null
@@ -345,7 +345,7 @@ public sealed partial class MainViewModel : Observable
                     _detect.OlderVersion ?? Version, "{8D2F4A60-0000-4000-8000-000000000001}", ""), true);
                 Add(new RemovalTarget(RemovalKind.OtherLine, "v14", @"C:\altelor\v14", "1.4.2100",
                     "{8D2F4A60-0000-4000-8000-000000000002}", ""), false);
-                Add(new RemovalTarget(RemovalKind.Legacy, "legacy", @"C:\ALTELOR", "1.5.2835",
+                Add(new RemovalTarget(RemovalKind.Legacy, ProductLine.LegacyId, @"C:\ALTELOR", "1.5.2835",
                     "{8D2F4A60-0000-4000-8000-000000000003}", ""), true);
             }
         }

@@ -223,7 +223,7 @@ public sealed partial class MainViewModel : Observable
     private async Task ProbeDbAsync()
     {
         ProbeNode();
-        PgService = SystemProbe.Service("postgresql-x64-18");
+        PgService = SystemProbe.Service(SystemProbe.PgService);
         Raise(nameof(PgService)); Raise(nameof(PgServiceText)); Raise(nameof(PgServiceLevel));
         PgPortOpen = null; Raise(nameof(PgPortOpen)); Raise(nameof(PgPortText)); Raise(nameof(PgPortLevel));
 

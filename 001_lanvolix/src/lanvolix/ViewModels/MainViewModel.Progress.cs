@@ -19,7 +19,7 @@ public sealed partial class MainViewModel : Observable
         var run = _purgeRuns[_pausedRunIdx];
         var h = ParseResultFile (run.Out);
         _pausedError = h?.Pending ?? StateOf (run)?.Pending;
-        PausedLog = Path.Combine (run.Out, "kaldirma.log");
+        PausedLog = Path.Combine (run.Out, PurgeLog.ResultFile);
         PausedNote = "";
         BuildPausedTexts();
         PausedVisible = true;
@@ -76,7 +76,7 @@ public sealed partial class MainViewModel : Observable
         {
             _purgeRunIdx = _pausedRunIdx;
         }
-        var progSnap = LogTail.ReadTail (Path.Combine (CurrentPurgeDir(), "kaldirma-ilerleme.txt"));
+        var progSnap = LogTail.ReadTail (Path.Combine (CurrentPurgeDir(), PurgeLog.ProgressFile));
         _purgeLinesSeen = progSnap is null ? 0
             : progSnap.Replace ("\r\n", "\n").Split ('\n', StringSplitOptions.RemoveEmptyEntries).Length;
         _progressTimer.Start();
@@ -291,7 +291,7 @@ public sealed partial class MainViewModel : Observable
 
     private void ReadPurgeProgress()
     {
-        var raw = LogTail.ReadTail (Path.Combine (CurrentPurgeDir(), "kaldirma-ilerleme.txt"));
+        var raw = LogTail.ReadTail (Path.Combine (CurrentPurgeDir(), PurgeLog.ProgressFile));
         if (raw is null)
         {
             return;
@@ -301,7 +301,7 @@ public sealed partial class MainViewModel : Observable
         if (_purgeRunIdx < _purgeRuns.Count - 1)
         {
             var last = PurgeLog.LastTick (lines);
-            if (last?.Phase == PurgePhase.Done && last.ExitCode is not 10)
+            if (last?.Phase == PurgePhase.Done && last.ExitCode is not PurgeState.PausedExitCode)
             {
                 // Any result except an error halt (10) moves on to the next removal.
                 _purgeRunIdx++;
@@ -343,7 +343,7 @@ public sealed partial class MainViewModel : Observable
     private void RefreshLiveLog()
     {
         var path = _scriptPath
-            ? Path.Combine (CurrentPurgeDir(), "kaldirma-ilerleme.txt")
+            ? Path.Combine (CurrentPurgeDir(), PurgeLog.ProgressFile)
             : _host.PackageLogPath;
         var text = LogTail.ReadTail (path);
         if (text is null)
@@ -545,7 +545,7 @@ public sealed partial class MainViewModel : Observable
             {
                 var h = _purgeResult;
                 var en = L.Current == Loc.Lang.En;
-                var failLog = Path.Combine (_purge.BackupDir, "kaldirma.log");
+                var failLog = Path.Combine (_purge.BackupDir, PurgeLog.ResultFile);
                 if (_stoppedByUser)
                 {
                     FailTitle = L["FailTitleStopped"];
@@ -582,7 +582,7 @@ public sealed partial class MainViewModel : Observable
     /// <summary>The removal report for the finish page, from the result file(s).</summary>
     private IEnumerable<SummaryRow> PurgeResultRows()
     {
-        var log = Path.Combine (_purge!.BackupDir, "kaldirma.log");
+        var log = Path.Combine (_purge!.BackupDir, PurgeLog.ResultFile);
         var r = _purgeResult;
         if (r is null)
         {
@@ -676,7 +676,7 @@ public sealed partial class MainViewModel : Observable
     {
         try
         {
-            var log = Path.Combine (dir, "kaldirma.log");
+            var log = Path.Combine (dir, PurgeLog.ResultFile);
             var text = File.Exists (log) ? LogTail.ReadTail (log) : null;
             return text is null ? null
                 : PurgeLog.ParseResult (text.Replace ("\r\n", "\n").Split ('\n'));
