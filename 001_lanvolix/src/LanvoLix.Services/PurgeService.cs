@@ -126,7 +126,7 @@ public static class PurgeService
         var ps1 = Path.Combine(AppContext.BaseDirectory, "msi-kaldir.ps1");
         if (!File.Exists(ps1)) { log("msi-kaldir.ps1 yok: " + ps1); return -1; }
         var userSid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? "";
-        var sys = System.Environment.SystemDirectory;
+        var sys = Environment.SystemDirectory;
         var ps = Path.Combine(sys, "WindowsPowerShell", "v1.0", "powershell.exe");
 
         var sb = new System.Text.StringBuilder("$ErrorActionPreference = 'Continue'\n");

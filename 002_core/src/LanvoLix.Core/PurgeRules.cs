@@ -65,7 +65,7 @@ public static class PurgeRules
     {
         var keep = new HashSet<string>(protectedNames ?? Array.Empty<string>(), StringComparer.Ordinal);
         var backed = backedProjectDbs is null ? null : new HashSet<string>(backedProjectDbs, StringComparer.Ordinal);
-        var resolved = serverDbs.Where(n => n is not null).Distinct(StringComparer.Ordinal)
+        return serverDbs.Where(n => n is not null).Distinct(StringComparer.Ordinal)
             .Select(n => (Name: n, Kind: Classify(n, line)))
             .Where(x => x.Kind is not null && !keep.Contains(x.Name))
             .Where(x => backed is null || x.Kind is not LineDbKind.Project || backed.Contains(x.Name))
@@ -74,7 +74,6 @@ public static class PurgeRules
                 LineDbKind.Project => 0, LineDbKind.History => 1, _ => 2,
             }).ThenBy(x => x.Name, StringComparer.Ordinal)
             .Select(x => x.Name).ToList();
-        return resolved;
     }
 
     public static bool IsOtherRegistry(string name, string line) =>

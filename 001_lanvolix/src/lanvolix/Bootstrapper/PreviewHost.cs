@@ -70,7 +70,6 @@ public sealed class PreviewHost : IInstallerHost
             : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         DetectCompleted?.Invoke(new DetectResult(_installed, _upgradeFrom, null, features,
             _upgradeFrom is null ? null : "{8D2F4A60-0000-4000-8000-000000000001}"));
-        return;
     });
 
     public void Start(InstallRequest request, nint hwnd)

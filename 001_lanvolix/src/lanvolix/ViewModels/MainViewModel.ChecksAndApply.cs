@@ -181,11 +181,11 @@ public sealed partial class MainViewModel : Observable
                 : null;
             _restoreExists = target is null ? null
                 : await DbProbe.ProjectExistsAsync(target.Host, target.Port, target.User, target.Password, s.Slug);
-            bool? ex = _restoreExists;
-            restore.Update(ex is null ? CheckLevel.Info : ex == true ? CheckLevel.Warn : CheckLevel.Ok,
+            bool? exists = _restoreExists;
+            restore.Update(exists is null ? CheckLevel.Info : exists == true ? CheckLevel.Warn : CheckLevel.Ok,
                 l => (l["ChkRestore"],
-                ex is null ? l["ChkRestoreUnknown"]
-                : ex == true ? l.F("ChkRestoreExists", s.Slug) : l.F("ChkRestoreOk", s.Slug)), L);
+                exists is null ? l["ChkRestoreUnknown"]
+                : exists == true ? l.F("ChkRestoreExists", s.Slug) : l.F("ChkRestoreOk", s.Slug)), L);
         }
 
         // 11. Yönetici.
@@ -307,19 +307,19 @@ public sealed partial class MainViewModel : Observable
     private void StartApply()
     {
         _applying = true; _outcome = null; _purgeResult = null; _purgeLinesSeen = 0;
-        _scriptPath = _stoppedByUser = _selfUnreg = _selfUnregApplying = false;
+        _viaScript = _stoppedByUser = _selfUnreg = _selfUnregApplying = false;
         _scriptOutcome = null; _purgeRuns = new(); _purgeRunIdx = 0;
         ClearPaused();
-        System.Collections.Generic.IReadOnlyList<RemovalTarget> targetsToRun = [];
+        IReadOnlyList<RemovalTarget> targetsToRun = [];
         if (_action == SetupAction.Uninstall && !_host.Silent && !_host.Passive)
         {
             if (PurgeDir.Length == 0)
                 PurgeDir = PurgeRules.BackupDir((Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\").Substring(0, 2), DateTime.Now);
             _removal = new RemovalOptions(_scope, null, _scope != RemovalScope.Program, false);
             targetsToRun = SelectedTargets();
-            _scriptPath = (_purgeOlder || _scope != RemovalScope.Program) && targetsToRun.Count > 0;
-            _purge = _scriptPath || _scope != RemovalScope.Program ? new PurgeRequest(PurgeDir!, _scope != RemovalScope.Program) : null;
-            if (_scriptPath) _purgeRuns = BuildRuns(targetsToRun);
+            _viaScript = (_purgeOlder || _scope != RemovalScope.Program) && targetsToRun.Count > 0;
+            _purge = _viaScript || _scope != RemovalScope.Program ? new PurgeRequest(PurgeDir!, _scope != RemovalScope.Program) : null;
+            if (_viaScript) _purgeRuns = BuildRuns(targetsToRun);
         }
         _scenario = PhaseProgress.ScenarioFor(
             _action == SetupAction.Uninstall, _purge is not null, IsUpgrade,
@@ -331,7 +331,7 @@ public sealed partial class MainViewModel : Observable
         UpdateProgressTexts(); Raise(nameof(ProgressTitle)); Raise(nameof(LiveLog));
         _progressTimer.Start();
 
-        if (_scriptPath && !_host.IsPreview)
+        if (_viaScript && !_host.IsPreview)
         {
             _ = RunScriptAsync(false);
             return;
@@ -343,17 +343,17 @@ public sealed partial class MainViewModel : Observable
         => targets.Select(t =>
         {
             var scope = _scope;
-            IReadOnlyList<string>? protect = null;
+            IReadOnlyList<string>? projects = null;
             if (scope == RemovalScope.Backup)
             {
-                var tried = _previewFailedIds.Contains(t.Id);
-                if (!tried || !PurgeProjects.All(p => p.TargetId != t.Id))
+                var previewFailed = _previewFailedIds.Contains(t.Id);
+                if (!previewFailed || !PurgeProjects.All(p => p.TargetId != t.Id))
                 {
-                    protect = [.. PurgeProjects.Where(p => p.TargetId == t.Id && p.IsSelected).Select(p => p.Slug)];
-                    if (protect.Count == 0) scope = RemovalScope.Full;
+                    projects = [.. PurgeProjects.Where(p => p.TargetId == t.Id && p.IsSelected).Select(p => p.Slug)];
+                    if (projects.Count == 0) scope = RemovalScope.Full;
                 }
             }
-            return new RemovalRun(t, PurgeRules.RunDir(PurgeDir!, t.Id), scope, protect);
+            return new RemovalRun(t, PurgeRules.RunDir(PurgeDir!, t.Id), scope, projects);
         }).ToList();
 
     // —— Duraklatılmış kaldırma ——————————————————————————————————————————
@@ -402,13 +402,13 @@ public sealed partial class MainViewModel : Observable
         OnApplied(outcome);
     }
 
-    private PurgeState StateOf(RemovalRun run)
+    private PurgeState? StateOf(RemovalRun run)
     {
         try
         {
             string? tail = LogTail.ReadTail(Path.Combine(run.Out, PurgeState.FileName));
-            return tail is null ? null! : PurgeState.Parse(tail.Replace("\r\n", "\n").Split('\n'));
+            return tail is null ? null : PurgeState.Parse(tail.Replace("\r\n", "\n").Split('\n'));
         }
-        catch { return null!; }
+        catch { return null; }
     }
 }

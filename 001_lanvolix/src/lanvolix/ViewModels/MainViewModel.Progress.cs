@@ -17,8 +17,8 @@ public sealed partial class MainViewModel : Observable
         _pausedRunIdx = Math.Max (0, _purgeRuns.FindIndex (r => StateOf (r)?.Pending is not null));
         _purgeRunIdx = _pausedRunIdx;
         var run = _purgeRuns[_pausedRunIdx];
-        var h = ParseResultFile (run.Out);
-        _pausedError = h?.Pending ?? StateOf (run)?.Pending;
+        var result = ParseResultFile (run.Out);
+        _pausedError = result?.Pending ?? StateOf (run)?.Pending;
         PausedLog = Path.Combine (run.Out, PurgeLog.ResultFile);
         PausedNote = "";
         BuildPausedTexts();
@@ -246,9 +246,9 @@ public sealed partial class MainViewModel : Observable
 
     private void EnterPhase (InstallStep step)
     {
-        if (_step is { } prev && ProgressSteps.All (s => s.Title != StepText (_step.Value)))
+        if (_step is { } prev && ProgressSteps.All (s => s.Title != StepText (prev)))
         {
-            ProgressSteps.Add (new StepItem { Title = StepText (_step.Value), State = StepState.Done });
+            ProgressSteps.Add (new StepItem { Title = StepText (prev), State = StepState.Done });
         }
         _step = step;
         _phaseFraction = 0;
@@ -262,7 +262,7 @@ public sealed partial class MainViewModel : Observable
         {
             return;
         }
-        var fraction = Math.Max (_phaseFraction, PhaseProgress.Creep (_phaseClock.Elapsed.TotalSeconds, PhaseProgress.ExpectedSeconds (_step.Value)));
+        var fraction = Math.Max (_phaseFraction, PhaseProgress.Creep (_phaseClock.Elapsed.TotalSeconds, PhaseProgress.ExpectedSeconds (step)));
         if (PhaseProgress.Percent (_scenario, step, fraction) is { } pct)
         {
             ProgressPercent = Math.Max (ProgressPercent, pct);
@@ -342,7 +342,7 @@ public sealed partial class MainViewModel : Observable
 
     private void RefreshLiveLog()
     {
-        var path = _scriptPath
+        var path = _viaScript
             ? Path.Combine (CurrentPurgeDir(), PurgeLog.ProgressFile)
             : _host.PackageLogPath;
         var text = LogTail.ReadTail (path);
@@ -359,7 +359,7 @@ public sealed partial class MainViewModel : Observable
         Raise (nameof (LiveLog));
     }
 
-    private string StepText (InstallStep s) => L["Step." + s.ToString()];
+    private string StepText (InstallStep s) => L["Step." + s];
 
     private void UpdateProgressTexts()
     {
@@ -543,7 +543,7 @@ public sealed partial class MainViewModel : Observable
             FailState = L["FailRolledBack"];
             if (_purge is not null && !outcome.Cancelled)
             {
-                var h = _purgeResult;
+                var result = _purgeResult;
                 var en = L.Current == Loc.Lang.En;
                 var failLog = Path.Combine (_purge.BackupDir, PurgeLog.ResultFile);
                 if (_stoppedByUser)
@@ -556,16 +556,16 @@ public sealed partial class MainViewModel : Observable
                 else
                 {
                     FailWhat = L["FailPurge"];
-                    var hErr = h?.Pending ?? h?.Errors.LastOrDefault();
-                    if (hErr is not null)
+                    var error = result?.Pending ?? result?.Errors.LastOrDefault();
+                    if (error is not null)
                     {
-                        FailWhy = hErr.Display (en) + "\n" + L.F ("FailCode", outcome.Status);
+                        FailWhy = error.Display (en) + "\n" + L.F ("FailCode", outcome.Status);
                     }
-                    else if (h?.Error is not null)
+                    else if (result?.Error is not null)
                     {
-                        FailWhy = h.Error + "\n" + L.F ("FailCode", outcome.Status);
+                        FailWhy = result.Error + "\n" + L.F ("FailCode", outcome.Status);
                     }
-                    FailState = L.F (h is null ? "FailPurgeNoResult" : "FailPurgePartial", failLog);
+                    FailState = L.F (result is null ? "FailPurgeNoResult" : "FailPurgePartial", failLog);
                 }
             }
         }

@@ -26,7 +26,6 @@ public sealed partial class MainViewModel : Observable
     private bool _confirmVisible;
     private List<Page> _flow = new();
     private bool _closing;
-    // Faz 4
     private IReadOnlyList<PortSpec> _ports = PortMap.Defaults;
     private IReadOnlyList<PortSpec>? _suggested;
     private IReadOnlyList<PortSpec>? _acceptedBlock;
@@ -44,7 +43,6 @@ public sealed partial class MainViewModel : Observable
     public string LocationMessage { get; private set; } = "";
     public string LocationFree { get; private set; } = "";
     private string _installFolder;
-    // Faz 5
     private string? _restoreZip;
     public ObservableCollection<SummaryRow> RestoreRows { get; } = new();
     public ObservableCollection<string> RestoreNotes { get; } = new();
@@ -92,9 +90,8 @@ public sealed partial class MainViewModel : Observable
     public string FinishBody { get; private set; } = "";
     public ObservableCollection<SummaryRow> FinishNotes { get; } = new();
     private bool _openUi = true;
-    // Faz 6
     private RemovalOptions? _removal;
-    private bool _scriptPath;
+    private bool _viaScript;
     public string FailTitle { get; private set; } = "";
     public string FailWhat { get; private set; } = "";
     public string FailWhy { get; private set; } = "";
@@ -122,7 +119,7 @@ public sealed partial class MainViewModel : Observable
     public Command SetLangCommand { get; }
     public Command OpenBackupCommand { get; }
     public Command FreshInstallCommand { get; }
-    // Faz 6 — duraklama & sonuç ekranı
+    // duraklama & sonuç ekranı
     private int _pausedRunIdx = -1;
     public string PausedError { get; private set; } = "";
     public string PausedStep { get; private set; } = "";
@@ -177,20 +174,16 @@ public sealed partial class MainViewModel : Observable
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
         };
-        string drive = System.IO.Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\";
+        string drive = Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\";
         var ask = _host.GetVariable("AltelorLine");
-        var line = ProductLine.IsLineId(ask) ? (string)ask! : ProductLine.FromVersion(host.BundleVersion) ?? "v15";
-        Line = line;
+        Line = ProductLine.IsLineId(ask) ? ask! : ProductLine.FromVersion(host.BundleVersion) ?? "v15";
         OtherLines = SystemProbe.InstalledLines().Where(l => l.Id != Line).ToList();
         LegacyDir = SystemProbe.LegacyInstallDir();
         PrevDir = SystemProbe.PreviousInstallDir(Line);
         _installFolder = PrevDir
                          ?? ProductLine.DefaultFolder(drive[..2], Line, OtherLines);
         foreach (var d in _features.Drivers)
-        {
-            var item = new DriverItem { Id = d.Id, Bytes = d.Bytes, Changed = OnDriversChanged };
-            Drivers.Add(item);
-        }
+            Drivers.Add(new DriverItem { Id = d.Id, Bytes = d.Bytes, Changed = OnDriversChanged });
         host.DetectCompleted += r => _ui.BeginInvoke(() => OnDetected(r));
         host.ProgressChanged += p => _ui.BeginInvoke(() => OnProgress(p));
         host.ApplyCompleted += o => _ui.BeginInvoke(() => OnApplied(o));
