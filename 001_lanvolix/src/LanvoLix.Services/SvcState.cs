@@ -1,6 +1,3 @@
-using System.ServiceProcess;
-using Microsoft.Win32;
-
 namespace LanvoLix.Services;
 
 public enum SvcState { Missing, Running, Stopped }

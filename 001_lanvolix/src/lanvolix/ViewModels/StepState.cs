@@ -1,9 +1,3 @@
-using System.Net.Http;
-using System.Windows;
-using LanvoLix.Core;
-using Microsoft.Win32;
-using WixToolset.BootstrapperApplicationApi;
-
 namespace LanvoLix.ViewModels;
 
 /// <summary>The state of one step marker (number ring / check) in the step column.</summary>
