@@ -295,7 +295,7 @@ public sealed partial class MainViewModel : Observable
     public bool ShowWelcomeChoice => ShowExisting && _detect?.SameVersionInstalled != true;
     public bool ShowExisting => _detect is not null && NewerVersion is null && (_detect.SameVersionInstalled || RemovalItems.Count > 0);
     public bool IsSameVersion => _detect?.SameVersionInstalled ?? false;
-    public string ExStopHint => L.F("ExStopHint", 5);
+    public string ExStopHint => L.F("ExStopHint", StopMinutes);
     public bool AnyRunning => RemovalItems.Any(i => i.Running);
     // --- removal target list (one or many; each with detail).
     public bool ShowRemovalList => _purgeOlder;
